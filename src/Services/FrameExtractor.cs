@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Threading.Tasks;
 
@@ -34,10 +35,11 @@ internal static class FrameExtractor
         string tempPath = Path.Combine(tempDir, fileName);
 
         // -ss comes before -i so it seeks the input instead of decoding up to the time. -y
-        // overwrites an earlier extract with the same name.
+        // overwrites an earlier extract with the same name. ffmpeg reads the time only with a
+        // dot, so it is written in the invariant culture.
         var args = new List<string>
         {
-            "-y", "-ss", timeSeconds.ToString("F6"), "-i", videoPath,
+            "-y", "-ss", timeSeconds.ToString("F6", CultureInfo.InvariantCulture), "-i", videoPath,
             "-map", "0:v:0", "-an", "-vframes", "1"
         };
 

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Threading.Tasks;
 using CalroTra.Services;
@@ -31,6 +32,22 @@ public class FrameExtractorTests
         finally
         {
             File.Delete(lut);
+        }
+    }
+
+    [Fact]
+    public async Task ExtractsUnderACultureWithADecimalComma()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+        try
+        {
+            string path = await FrameExtractor.ExtractAsync("ffmpeg", TestMedia.Clip, 1.5, 24, "", false);
+            Assert.True(File.Exists(path));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
         }
     }
 
