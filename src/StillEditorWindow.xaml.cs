@@ -39,6 +39,9 @@ namespace CalroTra
         private SKBitmap? _previewBitmap;
         private Button? _saveButton;
         private Button? _recallButton;
+        // True from the start of a save until the editor closes itself after it, so no other
+        // close disposes the bitmap the save is still reading.
+        private bool _saving;
 
         /// <summary>
         /// Key ties together the slider, the value label, the reset button and the cases in
@@ -364,9 +367,10 @@ namespace CalroTra
             _lastDir = Path.GetDirectoryName(savePath) ?? "";
             OnSaved?.Invoke(_lastDir);
 
-            // A snapshot of the values at save time, so later slider moves do not change what
-            // Recall restores.
+            // A snapshot of the values at save time, so later slider moves change neither what
+            // Recall restores nor what the background render writes.
             _lastSavedValues = _params.Clone();
+            var saveParams = _lastSavedValues;
 
             if (_saveButton != null)
             {
@@ -377,16 +381,33 @@ namespace CalroTra
 
             // The full-resolution render and JPEG encode (quality 95) run off the UI thread.
             // File.Create overwrites, because the dialog already asked.
-            await Task.Run(() =>
+            _saving = true;
+            try
             {
-                if (_originalBitmap == null) return;
-                using var filtered = StillFilters.Apply(_originalBitmap!, _params);
+                await Task.Run(() =>
+                {
+                    if (_originalBitmap == null) return;
+                    using var filtered = StillFilters.Apply(_originalBitmap!, saveParams);
 
-                using var image = SKImage.FromBitmap(filtered);
-                using var data = image.Encode(SKEncodedImageFormat.Jpeg, 95);
-                using var fileStream = File.Create(savePath);
-                data.SaveTo(fileStream);
-            });
+                    using var image = SKImage.FromBitmap(filtered);
+                    using var data = image.Encode(SKEncodedImageFormat.Jpeg, 95);
+                    using var fileStream = File.Create(savePath);
+                    data.SaveTo(fileStream);
+                });
+            }
+            catch (Exception ex)
+            {
+                // A locked, read-only or full location: the editor stays open so the user can
+                // save elsewhere.
+                _saving = false;
+                JsonProtocol.SendError($"Failed to save image: {ex.Message}");
+                if (_saveButton != null)
+                {
+                    _saveButton.IsEnabled = true;
+                    _saveButton.Content = "保存";
+                }
+                return;
+            }
 
             // Sent after the file has been written.
             JsonProtocol.SendEvent("frame_extracted", new Dictionary<string, object?>
@@ -402,6 +423,7 @@ namespace CalroTra
             // Keeps the confirmation visible for a second before closing.
             await Task.Delay(1000);
 
+            _saving = false;
             CloseEditor();
         }
 
@@ -413,11 +435,7 @@ namespace CalroTra
 
         private void CloseEditor()
         {
-            // Restores the player and notifies the host before this window closes.
-            _playerWindow.Show();
-            _playerWindow.Activate();
-            JsonProtocol.SendEvent("still_editor_closed");
-            OnEditorClosed?.Invoke();
+            // Window_Closing restores the player and notifies the host, once, on every close path.
             Close();
         }
 
@@ -443,7 +461,12 @@ namespace CalroTra
         {
             // Runs on every close path, including the title bar and after a save, so the temp
             // frame is always deleted here. The bitmaps are disposed last, after the host is
-            // notified.
+            // notified. During a save the close waits, since the save closes the editor when done.
+            if (_saving)
+            {
+                e.Cancel = true;
+                return;
+            }
             Cleanup();
             _playerWindow.Show();
             _playerWindow.Activate();
