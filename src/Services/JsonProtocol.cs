@@ -6,8 +6,6 @@ using System.Text.Json.Serialization;
 using System.Threading;
 using System.Windows;
 
-using Console = System.Console;
-
 namespace CalroTra.Services;
 
 [JsonSerializable(typeof(Dictionary<string, object>))]
