@@ -387,7 +387,7 @@ namespace CalroTra
                 await Task.Run(() =>
                 {
                     if (_originalBitmap == null) return;
-                    using var filtered = StillFilters.Apply(_originalBitmap!, saveParams);
+                    using var filtered = StillFilters.Apply(_originalBitmap, saveParams);
 
                     using var image = SKImage.FromBitmap(filtered);
                     using var data = image.Encode(SKEncodedImageFormat.Jpeg, 95);
