@@ -117,13 +117,13 @@ namespace CalroTra
                     Text = group,
                     FontSize = 10,
                     FontWeight = FontWeights.SemiBold,
-                    Foreground = FindBrush("#8C8C8C"),
+                    Foreground = BrushFromHex("#8C8C8C"),
                     Margin = new Thickness(0, 4, 0, 2)
                 });
                 sidebar.Children.Add(new Border
                 {
                     Height = 1,
-                    Background = FindBrush("#404040"),
+                    Background = BrushFromHex("#404040"),
                     Margin = new Thickness(0, 0, 0, 4)
                 });
 
@@ -138,7 +138,7 @@ namespace CalroTra
                     {
                         Text = pd.Name,
                         FontSize = 11,
-                        Foreground = FindBrush("#AAAAAA"),
+                        Foreground = BrushFromHex("#AAAAAA"),
                         VerticalAlignment = VerticalAlignment.Center
                     };
                     Grid.SetColumn(nameLabel, 0);
@@ -151,7 +151,7 @@ namespace CalroTra
                     {
                         Text = pd.DefaultVal.ToString(valueFormat),
                         FontSize = 10,
-                        Foreground = FindBrush("#B3B3B3"),
+                        Foreground = BrushFromHex("#B3B3B3"),
                         FontFamily = new System.Windows.Media.FontFamily("Consolas"),
                         VerticalAlignment = VerticalAlignment.Center,
                         Margin = new Thickness(0, 0, 4, 0),
@@ -166,7 +166,7 @@ namespace CalroTra
                     {
                         Content = "↺",
                         FontSize = 10,
-                        Foreground = FindBrush("#808080"),
+                        Foreground = BrushFromHex("#808080"),
                         Background = System.Windows.Media.Brushes.Transparent,
                         BorderThickness = new Thickness(0),
                         Padding = new Thickness(2),
@@ -224,7 +224,7 @@ namespace CalroTra
 
             sidebar.Children.Add(new Border { Height = 4 });
 
-            var cancelButton = new Button { Content = "キャンセル", FontSize = 11, Height = 26, Foreground = FindBrush("#FF4444") };
+            var cancelButton = new Button { Content = "キャンセル", FontSize = 11, Height = 26, Foreground = BrushFromHex("#FF4444") };
             cancelButton.IsCancel = true;
             cancelButton.Click += Cancel_Click;
             sidebar.Children.Add(cancelButton);
@@ -488,7 +488,7 @@ namespace CalroTra
         /// <summary>
         /// Builds a new brush on each call. ConvertFromString throws on a string it cannot parse.
         /// </summary>
-        private static System.Windows.Media.SolidColorBrush FindBrush(string hex)
+        private static System.Windows.Media.SolidColorBrush BrushFromHex(string hex)
             => new((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(hex));
     }
 }
